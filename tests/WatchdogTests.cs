@@ -86,8 +86,9 @@ namespace CheckRecupSSI.Tests
 
             copy.Kill();
             WaitFor(() => Log().Length == 3);
-            Assert.StartsWith("Recup OFF 14/12/2026", Log()[1]);
-            Assert.StartsWith("Recup ON 14/12/2026", Log()[2]);
+            var log = Log();
+            Assert.StartsWith("Recup OFF 14/12/2026", log[1]);
+            Assert.StartsWith("Recup ON 14/12/2026", log[2]);
             Assert.Single(Copies());
         }
 
