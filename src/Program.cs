@@ -33,9 +33,19 @@ namespace CheckRecupSSI
                 //get le recupssi
                 Process[] listePr = Process.GetProcessesByName("Recuperation_SSI_2");
                 // Only copies whose executable sits under the watchdog's own directory count, so
-                // other installs with the same process name are ignored. Reading MainModule can
-                // throw for processes this one cannot inspect.
-                var process = listePr.FirstOrDefault(p => p.MainModule.FileName.StartsWith(chemin));
+                // other installs with the same process name, in sibling folders too, are ignored.
+                // A copy that this one cannot inspect, or that exits during the scan, is skipped.
+                var process = listePr.FirstOrDefault(p =>
+                {
+                    try
+                    {
+                        return p.MainModule.FileName.StartsWith(chemin.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar);
+                    }
+                    catch (Exception)
+                    {
+                        return false;
+                    }
+                });
                 var laRecupAllume = (process != null);
                 //vérifie si c est le weekend
 

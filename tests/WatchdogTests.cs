@@ -75,7 +75,7 @@ namespace CheckRecupSSI.Tests
         [Fact]
         public void StartsItsOwnCopyInTradingHoursAndStartsItAgain()
         {
-            var other = Path.Combine(home, "other");
+            var other = Run + "2"; // a sibling folder whose name begins with the run folder's
             Lay(other);
             StartCopy(other);
             StartWatchdog("2026-12-14 15:00:00"); // Monday 10:00 Eastern
@@ -105,6 +105,21 @@ namespace CheckRecupSSI.Tests
             Thread.Sleep(3000);
             Assert.False(byHand.HasExited);
             Assert.StartsWith("Recuperation_SSI close for weekend; 19/12/2026 à 12:00:0", Assert.Single(Log()));
+        }
+
+        [Fact]
+        public void KeepsWatchingWhenSameNamedProgramsExitDuringTheScan()
+        {
+            // Beside a copy from another folder, which is slow to inspect, programs of the same
+            // name start and exit all the time, so that some exit while the watchdog scans.
+            var other = Path.Combine(home, "other");
+            Lay(other);
+            StartCopy(other);
+            File.Copy("/bin/sleep", Path.Combine(home, "Recuperation_SSI_2.exe"));
+            Start(new ProcessStartInfo("bash", new[] { "-c", "for i in {1..8}; do while :; do ./Recuperation_SSI_2.exe 0.02; done & done; wait" }) { WorkingDirectory = home });
+            StartWatchdog("2026-07-05 20:59:57"); // Sunday 16:59:57 Eastern daylight time
+            WaitFor(() => Log().Length > 0);
+            Assert.StartsWith("Recuperation_SSI first open after weekend; 05/07/2026 à 17:00:0", Assert.Single(Log()));
         }
 
         [Theory]
