@@ -18,7 +18,7 @@ namespace CheckRecupSSI
             // limits follow local Eastern clock time all year.
             TimeZoneInfo myZone = TimeZoneInfo.FindSystemTimeZoneById("Eastern Standard Time");
             DateTime monHeure = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, myZone);
-            bool modeWeEnd = true;
+            bool modeTrading = true;
             // Both flags start true, so a watchdog started at the weekend closes a running program
             // once. One started in trading hours logs its first launch as the first open after the
             // weekend.
@@ -57,13 +57,13 @@ namespace CheckRecupSSI
                     modeMonday = true;
                 if (monHeure.DayOfWeek == DayOfWeek.Saturday)
                     modeAftFriday = true;
-                // Despite its name, modeWeEnd is true when the program should run: Monday to
+                // modeTrading is true in trading hours, when the program should run: Monday to
                 // Thursday, Friday before 17:00 and Sunday from 17:00. For example, Friday 16:59
                 // gives true and Friday 17:00 gives false.
-                modeWeEnd = (monHeure.DayOfWeek != DayOfWeek.Friday) && (monHeure.DayOfWeek != DayOfWeek.Saturday) && (monHeure.DayOfWeek != DayOfWeek.Sunday);
+                modeTrading = (monHeure.DayOfWeek != DayOfWeek.Friday) && (monHeure.DayOfWeek != DayOfWeek.Saturday) && (monHeure.DayOfWeek != DayOfWeek.Sunday);
 
-                modeWeEnd = modeWeEnd || (monHeure.DayOfWeek == DayOfWeek.Friday && monHeure.Hour < 17);
-                modeWeEnd = modeWeEnd || (monHeure.DayOfWeek == DayOfWeek.Sunday && monHeure.Hour >= 17);
+                modeTrading = modeTrading || (monHeure.DayOfWeek == DayOfWeek.Friday && monHeure.Hour < 17);
+                modeTrading = modeTrading || (monHeure.DayOfWeek == DayOfWeek.Sunday && monHeure.Hour >= 17);
                 
 
 
@@ -73,7 +73,7 @@ namespace CheckRecupSSI
                     monHeure = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, myZone);
                     // The program is closed only once per weekend, so if it is started by hand
                     // afterwards it is left running until Monday.
-                    if (!modeWeEnd && modeMonday)
+                    if (!modeTrading && modeMonday)
                     {
                         modeMonday = false;
                         process.CloseMainWindow();
@@ -92,7 +92,7 @@ namespace CheckRecupSSI
                 else //si elle est eteinte, l'ouvrir
                 {
                     // Outside trading hours a stopped program is never started.
-                    if (modeWeEnd)
+                    if (modeTrading)
                     {
                         if (modeAftFriday)
                         {
