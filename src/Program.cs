@@ -12,8 +12,8 @@ namespace CheckRecupSSI
         {
             bool estAllume = true;
             string tpStr = "";
-            int counterClose = 1000;
-            int counterOuvert = 1000;
+            int pauseBoucle = 1000;
+            int pauseApresAction = 1000;
             // The "Eastern Standard Time" zone id applies daylight saving as well, so the 17:00
             // limits follow local Eastern clock time all year.
             TimeZoneInfo myZone = TimeZoneInfo.FindSystemTimeZoneById("Eastern Standard Time");
@@ -86,7 +86,7 @@ namespace CheckRecupSSI
                         Console.WriteLine(tpStr);
                         sw.Close();
                         sw.Dispose();
-                        Thread.Sleep(counterOuvert);
+                        Thread.Sleep(pauseApresAction);
                     }
                 }
                 else //si elle est eteinte, l'ouvrir
@@ -107,7 +107,7 @@ namespace CheckRecupSSI
                             Console.WriteLine(tpStr);
                             sw.Close();
                             sw.Dispose();
-                            Thread.Sleep(counterOuvert);
+                            Thread.Sleep(pauseApresAction);
                         }
                         else
                         {
@@ -130,7 +130,7 @@ namespace CheckRecupSSI
                             Console.WriteLine(tpStr);
                             sw.Close();
                             sw.Dispose();
-                            Thread.Sleep(counterOuvert);
+                            Thread.Sleep(pauseApresAction);
                         }
 
                     }
@@ -142,7 +142,7 @@ namespace CheckRecupSSI
 
 
                 // Each loop polls once per second, with one extra second after any close or start.
-                Thread.Sleep(counterClose);
+                Thread.Sleep(pauseBoucle);
             }
         }
     }
