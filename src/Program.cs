@@ -27,6 +27,7 @@ namespace CheckRecupSSI
             string chemin = Directory.GetCurrentDirectory();
             
             string cheminApplication = chemin + @"\Recuperation_SSI_2.exe";
+            string cheminDossier = chemin.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
             while (estAllume)
             {
@@ -39,7 +40,7 @@ namespace CheckRecupSSI
                 {
                     try
                     {
-                        return p.MainModule.FileName.StartsWith(chemin.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar);
+                        return p.MainModule.FileName.StartsWith(cheminDossier);
                     }
                     catch (Exception)
                     {
